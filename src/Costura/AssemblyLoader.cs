@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using System.Threading;
 
@@ -231,6 +232,15 @@ namespace Costura
             {
                 AssemblyLoadContext.Default.Resolving += ResolveAssembly;
             }
+        }
+
+        /// <summary>
+        /// Attaches the loader when the module loads, before anything else in the assembly runs.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Attach(true);
         }
     }
 }

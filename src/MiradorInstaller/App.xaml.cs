@@ -10,5 +10,12 @@ namespace MiradorInstaller
     /// </summary>
     public partial class App : Application
     {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            // Reads the log4net section of Mirador_Installer_V.dll.config before anything logs.
+            ILoggerRepository repository = LogManager.GetRepository(typeof(App).Assembly);
+            XmlConfigurator.Configure(repository);
+            base.OnStartup(e);
+        }
     }
 }
