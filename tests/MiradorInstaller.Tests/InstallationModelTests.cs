@@ -49,10 +49,13 @@ namespace MiradorInstaller.Tests
         public async Task SilentInstallReportsProgressAndReturnsTheExitCode()
         {
             var model = new InstallationModel();
-            model.InstallerPath = WriteScript(Path.Combine(Path.GetTempPath(), "mirador-setup-test.sh"), "[ \"$1\" = /quiet ] && exit 7\nexit 1");
+            // More output than a pipe buffer holds, on both streams, must not stall the installer.
+            model.InstallerPath = WriteScript(Path.Combine(Path.GetTempPath(), "mirador-setup-test.sh"), "head -c 200000 /dev/zero\nhead -c 200000 /dev/zero >&2\n[ \"$1\" = /quiet ] && exit 7\nexit 1");
             var progress = new ProgressRecorder();
 
-            Assert.Equal(7, await model.StartInstallationAsync(progress));
+            var installation = model.StartInstallationAsync(progress);
+            Assert.Same(installation, await Task.WhenAny(installation, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(7, await installation);
             Assert.Equal(100, progress.Highest);
         }
 

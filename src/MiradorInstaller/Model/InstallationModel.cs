@@ -49,7 +49,7 @@ namespace MiradorInstaller.Model
         public async Task<int> StartInstallationAsync(IProgress<int> progress)
         {
             // Start a silent installation
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -64,6 +64,9 @@ namespace MiradorInstaller.Model
             };
 
             process.Start();
+            // Drain both redirected streams, so a talkative installer never blocks on a full pipe.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
             // Simulate progress reporting while waiting for exit
             var progressSimulation = Task.Run(async () =>
@@ -266,7 +269,7 @@ namespace MiradorInstaller.Model
                 // Ha az uninstallCommand tartalmazza az "msiexec.exe /" sztringet (vagy bármilyen más msi-s telepítő)
                 if (uninstallCommand.IndexOf("msiexec.exe /", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    Process silentUninstallProcess = new Process();
+                    using Process silentUninstallProcess = new Process();
                     
                     // A parancs kódjából keresse ki a GUID-ot
                     int guidStart = uninstallCommand.IndexOf("{");
