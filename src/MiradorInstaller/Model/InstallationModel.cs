@@ -34,8 +34,7 @@ namespace MiradorInstaller.Model
             {
                 await Task.Delay(50); // Szimulált aszinkron művelet
                 var versionInfo = FileVersionInfo.GetVersionInfo(InstallerPath);
-                var version = "V" + versionInfo.FileVersion;
-                return version;
+                return "V" + versionInfo.FileVersion;
             }
             catch (Exception)
             {
@@ -203,10 +202,6 @@ namespace MiradorInstaller.Model
                         fileStream.Flush(); // Ensure all data is written
                     }
 
-                    if (File.Exists(exePath))
-                    {
-                        var fileInfo = new FileInfo(exePath);
-                    }
                     return exePath; // Return the path where the executable is extracted
                 }
             }
@@ -293,8 +288,6 @@ namespace MiradorInstaller.Model
                     silentUninstallProcess.Start();
                     // Blocks only the pool thread started above, not the caller.
                     silentUninstallProcess.WaitForExit();
-
-                    int exitCode = silentUninstallProcess.ExitCode;
                 }
             });
         }
