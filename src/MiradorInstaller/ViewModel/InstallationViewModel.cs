@@ -74,7 +74,7 @@ namespace MiradorInstaller.ViewModel
                     MessageBox.Show("Please contact customer support at support@vendor.example", "Installation failed",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace MiradorInstaller.ViewModel
                     // through the dispatcher.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        Progress = (int)Math.Round(currentProgress);
+                        Progress = Math.Round(currentProgress);
                         UpdateFormattedValue();
                     });
 
@@ -238,7 +238,7 @@ namespace MiradorInstaller.ViewModel
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Progress = (int)Math.Round(currentProgress);
+                    Progress = Math.Round(currentProgress);
                     UpdateFormattedValue();
                 });
 
