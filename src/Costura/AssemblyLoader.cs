@@ -123,10 +123,10 @@ namespace Costura
             if (fullName.EndsWith(".compressed"))
             {
                 using (var resourceStream = executingAssembly.GetManifestResourceStream(fullName))
-                using (var gzipStream = new System.IO.Compression.DeflateStream(resourceStream, System.IO.Compression.CompressionMode.Decompress))
+                using (var deflateStream = new System.IO.Compression.DeflateStream(resourceStream, System.IO.Compression.CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
-                    CopyTo(gzipStream, memStream);
+                    CopyTo(deflateStream, memStream);
                     memStream.Position = 0;
 
                     return memStream;
